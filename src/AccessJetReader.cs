@@ -13,7 +13,7 @@ class AccessJetReader
         if (args.Length != 2)
         {
             Console.Error.WriteLine("Uso: AccessJetReader.exe <database.mdb> <output.json>");
-            // Exit code 2 means wrong usage, 1 means a runtime failure (line 116), and 0 means
+            // Exit code 2 means wrong usage, 1 means a runtime failure (the catch below), and 0 means
             // success.
             return 2;
         }
@@ -56,8 +56,8 @@ class AccessJetReader
                         for (int i = 0; i < reader.FieldCount; i++)
                         {
                             // Keys are the column aliases from the SELECT, so renaming an alias
-                            // renames the JSON field, and line 99 depends on "Numero". Nulls
-                            // become empty strings so every row has the same fields.
+                            // renames the JSON field, and the category lookup below depends on "Numero".
+                            // Nulls become empty strings so every row has the same fields.
                             rider[reader.GetName(i)] = reader.IsDBNull(i) ? "" : Convert.ToString(reader.GetValue(i));
                         }
                         riders.Add(rider);
